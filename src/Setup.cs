@@ -40,6 +40,22 @@ internal static class Setup {
                   MessageBoxIcon.Error);
       return 1;
     }
+    // The install path relaunches Setup elevated with RuntimeCommand and reads
+    // this exit code as InstallRuntime's.
+    if (args.Length == 1 && args[0] == RuntimeCommand) {
+      try {
+        return InstallRuntime();
+      } catch (Exception ex) {
+        ShowMessage(
+          "نصب پیش‌نیاز Visual C++ کامل نشد." + Environment.NewLine +
+          Environment.NewLine + ex.Message,
+          MessageBoxIcon.Error);
+        return 1;
+      }
+    }
+    if (args.Length == 1 && args[0] == "--install") {
+      return RunApp(true, new string[0]);
+    }
     return RunApp(false, args);
   }
 
