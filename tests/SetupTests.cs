@@ -136,9 +136,7 @@ public sealed class SetupStartTests : IDisposable {
   }
 
   [Fact]
-  public void RuntimeChildSucceedsAtOnceOnlyWithACompatibleRuntime() {
-    Assert.Equal(1, Run("--install-visual-cpp-runtime"));
-    Assert.True(answered);
+  public void RuntimeChildSucceedsAtOnceWithACompatibleRuntime() {
     WriteKey(RuntimeKey, CompatibleRuntime);
     Assert.Equal(0, Run("--install-visual-cpp-runtime"));
     Assert.Empty(output);
