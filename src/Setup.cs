@@ -128,14 +128,13 @@ internal static class Setup {
             }
             string portablePayload =
               await Task.Run(delegate { return PreparePortable(); });
-            string[] arguments = applicationArgs;
             // The link scheme is registered only on a plain start without arguments. A start with
             // arguments, such as opening a link, just runs the app.
-            if (arguments.Length == 0) {
+            if (applicationArgs.Length == 0) {
               RegisterPortableProtocol(portablePayload);
             }
             ProcessStartInfo portableApp =
-              StartInfo(portablePayload, JoinArguments(arguments));
+              StartInfo(portablePayload, JoinArguments(applicationArgs));
             // The start info copies this process's environment. The handoff marker is removed so
             // the portable run never carries it.
             portableApp.EnvironmentVariables.Remove(SetupHandoff);
