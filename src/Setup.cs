@@ -196,8 +196,6 @@ internal static class Setup {
       if (!string.IsNullOrEmpty(command) &&
           command.IndexOf(portableRoot + Path.DirectorySeparatorChar,
                           StringComparison.OrdinalIgnoreCase) < 0) {
-        // Another installation owns the shared custom scheme. Keep that
-        // association untouched; this portable copy is still started directly.
         return;
       }
     }
